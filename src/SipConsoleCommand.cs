@@ -98,7 +98,7 @@ namespace sip_console
         public List<SipResponse> Run()
         {
             var responses = new List<SipResponse>();
-            var client = new Belralin.Sip.sip2(Host, Port);
+            using var client = new Belralin.Sip.sip2(Host, Port);
             // One connection carries all commands, so earlier replies can set up state for later
             // ones.
             client.Connect();

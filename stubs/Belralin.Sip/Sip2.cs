@@ -9,10 +9,11 @@ using System.Text;
 
 namespace Belralin.Sip
 {
-    public class sip2
+    public class sip2 : IDisposable
     {
         private readonly string host;
         private readonly int port;
+        private TcpClient client;
         private NetworkStream stream;
 
         public sip2(string host, int port)
@@ -23,9 +24,14 @@ namespace Belralin.Sip
 
         public void Connect()
         {
-            var client = new TcpClient();
+            client = new TcpClient();
             client.Connect(host, port);
             stream = client.GetStream();
+        }
+
+        public void Dispose()
+        {
+            client?.Dispose();
         }
 
         /// <summary>
